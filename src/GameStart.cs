@@ -39,7 +39,7 @@ public class GameStart : MonoBehaviour
         }
 
         // 设置内外测
-        FirstpassServers.networkType = Config.IsExternalRelease ? FirstpassNetworkType.External : FirstpassNetworkType.Inner;
+        FirstpassServers.networkType = Config.IsExternalRelease ? FirstpassNetworkType.Outer : FirstpassNetworkType.Inner;
         ShowConnectingTips();
         // 加载serverlist
         yield return StartCoroutine(FirstpassServers.Load());
@@ -227,6 +227,7 @@ public class GameStart : MonoBehaviour
     {
         if (Input.GetKeyUp(KeyCode.Escape))
         {
+            QuitByEscape();
         }
 
         Log.Update();

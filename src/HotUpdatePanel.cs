@@ -142,7 +142,7 @@ public class HotUpdatePanel : MonoBehaviour
                 PlayerPrefs.SetInt("DRIVER_GamePackageFlag", sign.packageFlag);
                 Debug.Log("包标志：" + sign.packageFlag);
 
-                bool isFirstPackage = sign.packageFlag == (int)PackageFlag.FirstPackage;
+                bool isFirstPackage = sign.packageFlag == (int)GameSign.PackageFlag.FIRST_PACKAGE_FLAG;
 
                 // if game is a empty package, download the original resource;
                 // or just extract the manifest file from streaming assets.
@@ -488,7 +488,7 @@ public class HotUpdatePanel : MonoBehaviour
 
     private bool IsFirstPackage()
     {
-        return PlayerPrefs.GetInt("DRIVER_GamePackageFlag") == (int)PackageFlag.FirstPackage;
+        return PlayerPrefs.GetInt("DRIVER_GamePackageFlag") == (int)GameSign.PackageFlag.FIRST_PACKAGE_FLAG;
     }
 
     private bool IsActiveUpdate()

@@ -81,6 +81,7 @@ public class HttpFootStep : MonoBehaviour {
                                    , md5Key);
         String md5 = GetMd5(str);
         string url = string.Format(urlBase, beforeGame, (int)subType, external, md5, GetMachineId(), ConvertDataTimeToInt(DateTime.Now));
+        StartCoroutine("SendData", url);
     }
     public static long ConvertDataTimeToInt(System.DateTime time)
     {

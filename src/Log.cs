@@ -78,6 +78,7 @@ public static class Log
         {
             //路径为控制台在本地IO输出打印Log的路径  
             s_Writer = new StreamWriter(Application.persistentDataPath + "/log.txt");
+            Application.logMessageReceivedThreaded += UnityMessageReceived;
         }
     }
 
@@ -90,6 +91,7 @@ public static class Log
         {
             // Queued lines are written before the stream closes, so nothing still queued at Close
             // is lost.
+            Application.logMessageReceivedThreaded -= UnityMessageReceived;
             Flush();
             s_Writer.Close();
             s_Writer = null;

@@ -13,6 +13,9 @@ using SharpCompress.Archive;
 using SharpCompress.Archive.Zip;
 using SharpCompress.Archive.Rar;
 using SharpCompress.Common;
+using minilzo;
+
+using Debug = UnityEngine.Debug;
 
 /// <summary>
 /// Reads packaged assets from the OBB expansion zip or through the native Android asset manager,
