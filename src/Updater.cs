@@ -473,6 +473,8 @@ public class Updater : MonoBehaviour
 
         mDecompressThreads.StopAll();
         mDecompressThreads = null;
+        if (error != UpdateError.None)
+            yield break;
 
         Debug.LogFormat("Load all {0} packages takes {1}s.", packagesToUpdate.Length, Time.realtimeSinceStartup - timeStamp);
         ChangeExecuteState(ExecuteState.PostLoadAllPackages);
