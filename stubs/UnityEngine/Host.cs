@@ -16,7 +16,8 @@ namespace UnityEngine
         internal static bool s_BuildingAsset;
         static List<Coroutine> s_Coroutines = new List<Coroutine>();
         static List<Object> s_DestroyQueue = new List<Object>();
-        static Dictionary<string, MethodInfo> s_Methods = new Dictionary<string, MethodInfo>();
+        // Keyed by the type itself: a game assembly loaded again from bytes has types of the same name.
+        static Dictionary<(Type, string), MethodInfo> s_Methods = new Dictionary<(Type, string), MethodInfo>();
         static HashSet<KeyCode> s_KeysUp = new HashSet<KeyCode>();
         static HashSet<KeyCode> s_PendingKeysUp = new HashSet<KeyCode>();
         internal static Stopwatch s_Clock = Stopwatch.StartNew();
@@ -182,7 +183,7 @@ namespace UnityEngine
 
         internal static MethodInfo FindMethod(Type type, string name)
         {
-            string key = type.FullName + "::" + name;
+            var key = (type, name);
             MethodInfo method;
             lock (s_Methods)
             {
