@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Text.Json;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -31,7 +29,6 @@ namespace Firstpass.Tests
 
         protected DriverTest()
         {
-            ReadConfig();
             Config.ServerListURL = server.url;
             PutServerList(
                 ServerLine(1, server.url, FirstpassServerType.HotUpdate, FirstpassNetworkType.Inner),
@@ -41,33 +38,11 @@ namespace Firstpass.Tests
             Application.logMessageReceived += KeepErrors;
         }
 
-        /// <summary>
-        /// The server is left open: stopped while it answers a request (one the game sent in its
-        /// last frame, such as a footstep), TestServer.Serve throws on its thread and the test
-        /// host crashes.
-        /// </summary>
         public override void Dispose()
         {
             Application.logMessageReceived -= KeepErrors;
             base.Dispose();
-        }
-
-        /// <summary>
-        /// Sets Config as its settings file has it. LaunchTest invokes Config's type initializer
-        /// for that, but on .NET 10 the invoke does not run it again, so one test's changes would
-        /// reach the next.
-        /// </summary>
-        static void ReadConfig()
-        {
-            string json = File.ReadAllText(Path.Combine(Application.dataPath, "Resources", "Config.json"));
-            using (JsonDocument settings = JsonDocument.Parse(json))
-            {
-                foreach (FieldInfo field in typeof(Config).GetFields(BindingFlags.Public | BindingFlags.Static))
-                {
-                    string value = settings.RootElement.GetProperty(field.Name).GetRawText();
-                    field.SetValue(null, JsonSerializer.Deserialize(value, field.FieldType));
-                }
-            }
+            server.Dispose();
         }
 
         void KeepErrors(string condition, string stackTrace, LogType type)
@@ -85,7 +60,7 @@ namespace Firstpass.Tests
         protected void Relaunch()
         {
             Host.Reset();
-            typeof(LaunchTest).GetMethod("ResetStatics", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            ResetStatics();
             Config.ServerListURL = server.url;
         }
 

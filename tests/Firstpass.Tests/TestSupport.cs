@@ -69,7 +69,7 @@ namespace Firstpass.Tests
             type.GetField(field, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).SetValue(null, value);
         }
 
-        static void ResetStatics()
+        protected static void ResetStatics()
         {
             Log.Close();
             StreamingAssetsReader.Deinit();
@@ -83,8 +83,22 @@ namespace Firstpass.Tests
             SetStatic(typeof(FirstpassMessageBox), "messageBoxList", new List<FirstpassMessageBox>());
             SetStatic(typeof(OverridedConfig), "s_AdditionalLanguages", new List<string>());
             GameStart.isShowingExitBox = false;
-            typeof(Config).TypeInitializer.Invoke(null, null);
+            ReadConfig();
             Debug.logger.filterLogType = LogType.Log;
+        }
+
+        /// <summary>Sets Config as its settings file has it, so one test's changes do not reach the next.</summary>
+        static void ReadConfig()
+        {
+            string json = File.ReadAllText(Path.Combine(Application.dataPath, "Resources", "Config.json"));
+            using (System.Text.Json.JsonDocument settings = System.Text.Json.JsonDocument.Parse(json))
+            {
+                foreach (FieldInfo field in typeof(Config).GetFields(BindingFlags.Public | BindingFlags.Static))
+                {
+                    string value = settings.RootElement.GetProperty(field.Name).GetRawText();
+                    field.SetValue(null, System.Text.Json.JsonSerializer.Deserialize(value, field.FieldType));
+                }
+            }
         }
 
         public virtual void Dispose()
@@ -212,13 +226,20 @@ namespace Firstpass.Tests
                 {
                     files.TryGetValue(context.Request.Url.AbsolutePath, out body);
                 }
-                context.Response.StatusCode = body == null ? 404 : 200;
-                if (body != null)
+                try
                 {
-                    context.Response.ContentLength64 = body.Length;
-                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.StatusCode = body == null ? 404 : 200;
+                    if (body != null)
+                    {
+                        context.Response.ContentLength64 = body.Length;
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                    }
+                    context.Response.Close();
                 }
-                context.Response.Close();
+                catch (Exception)
+                {
+                    // The client went away or the server was stopped while answering.
+                }
             }
         }
 

@@ -1,5 +1,4 @@
-// Stand-in for the part of SharpCompress that this project uses: the kinds of compression an
-// archive entry can be stored with (here, those that ZIP compression methods map to).
+// Stand-in for the part of SharpCompress that this project uses: how an archive entry is stored.
 
 namespace SharpCompress.Common
 {
@@ -16,37 +15,7 @@ namespace SharpCompress.Common
         Deflate,
 
         /// <summary>
-        /// ZIP method 9.
-        /// </summary>
-        Deflate64,
-
-        /// <summary>
-        /// ZIP method 12.
-        /// </summary>
-        BZip2,
-
-        /// <summary>
-        /// ZIP method 14.
-        /// </summary>
-        LZMA,
-
-        /// <summary>
-        /// ZIP method 93.
-        /// </summary>
-        ZStandard,
-
-        /// <summary>
-        /// ZIP method 95.
-        /// </summary>
-        Xz,
-
-        /// <summary>
-        /// ZIP method 98.
-        /// </summary>
-        PPMd,
-
-        /// <summary>
-        /// Any other method, WinZip AES encryption (method 99) included.
+        /// Any other method.
         /// </summary>
         Unknown
     }

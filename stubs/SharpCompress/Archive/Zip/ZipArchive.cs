@@ -14,11 +14,8 @@ namespace SharpCompress.Archive.Zip
     public class ZipArchive : IArchive
     {
         private const uint EndOfCentralDirectorySignature = 0x06054b50;
-        private const uint Zip64EndOfCentralDirectoryLocatorSignature = 0x07064b50;
-        private const uint Zip64EndOfCentralDirectorySignature = 0x06064b50;
         private const uint CentralDirectoryHeaderSignature = 0x02014b50;
         private const int EndOfCentralDirectorySize = 22;
-        private const int Zip64LocatorSize = 20;
         private const int MaxCommentLength = 0xFFFF;
 
         private FileStream m_File;
@@ -117,27 +114,7 @@ namespace SharpCompress.Archive.Zip
 
         private static CompressionType ToCompressionType(ushort method)
         {
-            switch (method)
-            {
-                case 0:
-                    return CompressionType.None;
-                case 8:
-                    return CompressionType.Deflate;
-                case 9:
-                    return CompressionType.Deflate64;
-                case 12:
-                    return CompressionType.BZip2;
-                case 14:
-                    return CompressionType.LZMA;
-                case 93:
-                    return CompressionType.ZStandard;
-                case 95:
-                    return CompressionType.Xz;
-                case 98:
-                    return CompressionType.PPMd;
-                default:
-                    return CompressionType.Unknown;
-            }
+            return method == 0 ? CompressionType.None : method == 8 ? CompressionType.Deflate : CompressionType.Unknown;
         }
 
         /// <summary>
@@ -152,27 +129,6 @@ namespace SharpCompress.Archive.Zip
             ulong count = reader.ReadUInt16();
             stream.Position = eocd + 16;
             ulong offset = reader.ReadUInt32();
-
-            // Zip64: the real count and offset are in the Zip64 end record, found through the
-            // locator just before the end record.
-            if (eocd >= Zip64LocatorSize)
-            {
-                stream.Position = eocd - Zip64LocatorSize;
-                if (reader.ReadUInt32() == Zip64EndOfCentralDirectoryLocatorSignature)
-                {
-                    reader.ReadUInt32();
-                    long zip64Eocd = (long)reader.ReadUInt64();
-                    stream.Position = zip64Eocd;
-                    if (reader.ReadUInt32() != Zip64EndOfCentralDirectorySignature)
-                    {
-                        throw new InvalidDataException("Bad Zip64 end of central directory record.");
-                    }
-                    stream.Position = zip64Eocd + 32;
-                    count = reader.ReadUInt64();
-                    stream.Position = zip64Eocd + 48;
-                    offset = reader.ReadUInt64();
-                }
-            }
 
             var methods = new List<ushort>();
             stream.Position = (long)offset;
