@@ -191,11 +191,6 @@ namespace UnityEngine
             get { return s_Logger; }
         }
 
-        public static ILogger unityLogger
-        {
-            get { return s_Logger; }
-        }
-
         public static bool isDebugBuild
         {
             get { return false; }
@@ -249,13 +244,10 @@ namespace UnityEngine
     {
         static int s_FrameCount;
         static float s_Time;
-        static float s_DeltaTime;
 
         internal static void BeginFrame()
         {
-            float now = realtimeSinceStartup;
-            s_DeltaTime = s_FrameCount == 0 ? 0f : now - s_Time;
-            s_Time = now;
+            s_Time = realtimeSinceStartup;
             s_FrameCount++;
         }
 
@@ -268,11 +260,6 @@ namespace UnityEngine
         public static float time
         {
             get { return s_Time; }
-        }
-
-        public static float deltaTime
-        {
-            get { return s_DeltaTime; }
         }
 
         public static int frameCount

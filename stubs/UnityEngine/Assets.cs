@@ -64,20 +64,9 @@ namespace UnityEngine
             }
         }
 
-        public static void DeleteAll()
-        {
-            values.Clear();
-            Save();
-        }
-
         public static void SetInt(string key, int value)
         {
             Set(key, "i:" + value);
-        }
-
-        public static void SetFloat(string key, float value)
-        {
-            Set(key, "f:" + value.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
         }
 
         public static void SetString(string key, string value)
@@ -101,12 +90,6 @@ namespace UnityEngine
             return value == null ? defaultValue : int.Parse(value);
         }
 
-        public static float GetFloat(string key, float defaultValue = 0f)
-        {
-            string value = Get(key, "f:");
-            return value == null ? defaultValue : float.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
-        }
-
         public static string GetString(string key, string defaultValue = "")
         {
             return Get(key, "s:") ?? defaultValue;
@@ -116,11 +99,6 @@ namespace UnityEngine
     public class TextAsset : Object
     {
         byte[] m_Bytes;
-
-        public TextAsset(string text)
-        {
-            m_Bytes = Encoding.UTF8.GetBytes(text);
-        }
 
         internal TextAsset(string name, byte[] bytes)
         {
@@ -382,11 +360,6 @@ namespace UnityEngine
                 return new TextAsset(name, m_Data) as T;
             }
             return null;
-        }
-
-        public void Unload(bool unloadAllLoadedObjects)
-        {
-            m_Destroyed = true;
         }
     }
 

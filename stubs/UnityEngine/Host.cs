@@ -127,15 +127,6 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>Sends OnApplicationFocus to every behaviour, as when the app goes to the background and back.</summary>
-        public static void SetFocus(bool focus)
-        {
-            foreach (Behaviour b in LiveBehaviours())
-            {
-                Invoke(b, "OnApplicationFocus", focus);
-            }
-        }
-
         /// <summary>
         /// Empties the scene without messages and forgets a quit, for a fresh launch.
         /// </summary>
@@ -289,17 +280,6 @@ namespace UnityEngine
                 s_Coroutines.Add(c);
             }
             return c;
-        }
-
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (Coroutine c in s_Coroutines)
-            {
-                if (c.m_Owner == (object)owner)
-                {
-                    c.m_Done = true;
-                }
-            }
         }
 
         static bool IsReady(Coroutine c)

@@ -95,19 +95,7 @@ namespace UnityEngine
 
         public static Object Instantiate(Object original)
         {
-            if (original is GameObject)
-            {
-                return Host.Clone((GameObject)original);
-            }
-            if (original is Component)
-            {
-                GameObject go = Host.Clone(((Component)original).gameObject);
-                return go.GetComponent(original.GetType());
-            }
-            Object copy = (Object)Activator.CreateInstance(original.GetType(), true);
-            Host.CopyFields(original, copy, null);
-            copy.name = original.name + "(Clone)";
-            return copy;
+            return Host.Clone((GameObject)original);
         }
     }
 
@@ -193,10 +181,6 @@ namespace UnityEngine
             return Host.StartCoroutine(this, (IEnumerator)method.Invoke(this, args));
         }
 
-        public void StopAllCoroutines()
-        {
-            Host.StopCoroutines(this);
-        }
     }
 
     public class ScriptableObject : Object
@@ -211,26 +195,10 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform m_Parent;
         internal List<Transform> m_Children = new List<Transform>();
-
-        public Transform parent
-        {
-            get { return m_Parent; }
-            set { SetParent(value); }
-        }
-
-        public int childCount
-        {
-            get { return m_Children.Count; }
-        }
-
-        public Transform GetChild(int index)
-        {
-            return m_Children[index];
-        }
 
         public void SetParent(Transform parent)
         {
@@ -286,11 +254,6 @@ namespace UnityEngine
                 current = next;
             }
             return current;
-        }
-
-        public IEnumerator GetEnumerator()
-        {
-            return new List<Transform>(m_Children).GetEnumerator();
         }
     }
 

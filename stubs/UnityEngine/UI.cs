@@ -19,11 +19,6 @@ namespace UnityEngine.Events
             m_Calls.Add(call);
         }
 
-        public void RemoveListener(UnityAction call)
-        {
-            m_Calls.Remove(call);
-        }
-
         public void Invoke()
         {
             foreach (UnityAction call in m_Calls.ToArray())
@@ -40,11 +35,6 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction<T0> call)
         {
             m_Calls.Add(call);
-        }
-
-        public void RemoveListener(UnityAction<T0> call)
-        {
-            m_Calls.Remove(call);
         }
 
         public void Invoke(T0 arg0)
@@ -123,8 +113,6 @@ namespace UnityEngine.UI
     {
         UnityAction m_OnDirtyVertsCallback;
 
-        public Color color { get; set; }
-
         public void RegisterDirtyVerticesCallback(UnityAction action)
         {
             m_OnDirtyVertsCallback += action;
@@ -199,8 +187,6 @@ namespace UnityEngine.UI
             get { return m_TargetGraphic ? m_TargetGraphic : GetComponent<Graphic>(); }
             set { m_TargetGraphic = value; }
         }
-
-        public bool interactable { get; set; } = true;
     }
 
     public class Button : Selectable
@@ -258,11 +244,6 @@ namespace UnityEngine.UI
         public int currentVertCount
         {
             get { return m_Vertices.Count; }
-        }
-
-        public void AddVert(UIVertex v)
-        {
-            m_Vertices.Add(v);
         }
 
         public void AddVert(Vector3 position, Color32 color, Vector2 uv0)
