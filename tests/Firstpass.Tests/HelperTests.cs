@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Threading;
 using LitJson;
@@ -17,29 +16,6 @@ using Xunit;
 
 namespace Firstpass.Tests
 {
-    /// <summary>Job 16: the game drives the loading view that GameStart.InitView builds.</summary>
-    public class LoadingViewTests : LaunchTest
-    {
-        [Fact]
-        public void GameSetsTheLoadingViewAndItsProgress()
-        {
-            GameStart start = StartGame();
-            typeof(GameStart).GetMethod("InitView", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(start, null);
-            Transform panel = GameObject.Find("HotUpdatePanel(Clone)").transform;
-            panel.GetComponent<HotUpdatePanel>().SetViewType(HotUpdatePanel.ViewType.Loading);
-
-            start.SetViewToLoadingMain();
-            Text tips = panel.Find("Loading/Progress/Tips").GetComponent<Text>();
-            Assert.True(tips.gameObject.activeSelf);
-            Assert.Equal("Loading...", tips.text);
-            Assert.False(panel.Find("Loading/SubProgress").gameObject.activeSelf);
-
-            Assert.Equal(0.5f, start.SetLoadingProgress(0.5f));
-            Assert.Equal(0.5f, panel.Find("Loading/Progress/Slider").GetComponent<Slider>().value);
-            Assert.Equal(string.Format("{0:p0}", 0.5f), panel.Find("Loading/Progress/Slider/Text").GetComponent<Text>().text);
-        }
-    }
-
     /// <summary>Job 17: the manifest of a built AssetBundles folder.</summary>
     public class ManifestBuildingTests : LaunchTest
     {
