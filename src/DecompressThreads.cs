@@ -14,11 +14,11 @@ public class DecompressThread
     private const int BufferSize = 0x20000;
 
     public object userData;
-    public UpdatePackageEntry entry { get; private set; }
-    public string targetFilePath { get; private set; }
     public Exception exception { get; private set; }
     public bool isDone { get; private set; }
 
+    private UpdatePackageEntry mEntry;
+    private string mTargetFilePath;
     private Stream mStream;
     private bool mCloseStream;
     private long mWrittenBytes;
@@ -29,9 +29,9 @@ public class DecompressThread
     {
         mStream = stream;
         mCloseStream = closeStream;
-        this.entry = entry;
-        this.userData = entry;
-        this.targetFilePath = string.Format("{0}/{1}", targetFolder, entry.Key);
+        mEntry = entry;
+        userData = entry;
+        mTargetFilePath = string.Format("{0}/{1}", targetFolder, entry.Key);
     }
 
     /// <summary>
@@ -41,11 +41,11 @@ public class DecompressThread
     {
         get
         {
-            if (entry.UncompressSize <= 0)
+            if (mEntry.UncompressSize <= 0)
             {
                 return isDone ? 1 : 0;
             }
-            return Math.Min(1.0F, (float)Interlocked.Read(ref mWrittenBytes) / entry.UncompressSize);
+            return Math.Min(1.0F, (float)Interlocked.Read(ref mWrittenBytes) / mEntry.UncompressSize);
         }
     }
 
@@ -69,9 +69,9 @@ public class DecompressThread
     {
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(targetFilePath));
+            Directory.CreateDirectory(Path.GetDirectoryName(mTargetFilePath));
             using (var zs = new ZstdStream(mStream, CompressionMode.Decompress))
-            using (var fs = new FileStream(targetFilePath, FileMode.Create, FileAccess.Write, FileShare.Read))
+            using (var fs = new FileStream(mTargetFilePath, FileMode.Create, FileAccess.Write, FileShare.Read))
             {
                 var buffer = new byte[BufferSize];
                 int count;

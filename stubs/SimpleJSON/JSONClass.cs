@@ -18,7 +18,7 @@ namespace SimpleJSON
         }
 
         /// <summary>
-        /// A missing key reads as a JSONLazyCreator for that key. Writing a key that exists
+        /// A missing key reads as a JSONLazyCreator. Writing a key that exists
         /// replaces its node in place; a new key goes last.
         /// </summary>
         public override JSONNode this[string aKey]
@@ -30,7 +30,7 @@ namespace SimpleJSON
                 {
                     return node;
                 }
-                return new JSONLazyCreator(this, aKey);
+                return new JSONLazyCreator(this);
             }
             set
             {

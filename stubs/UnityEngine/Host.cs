@@ -363,7 +363,7 @@ namespace UnityEngine
                 {
                     DestroyNow((GameObject)obj);
                 }
-                else if (!obj.m_Destroyed)
+                else
                 {
                     DestroyNow((Component)obj);
                 }
@@ -481,7 +481,7 @@ namespace UnityEngine
                     if (value is Object)
                     {
                         Object mapped;
-                        if (map != null && map.TryGetValue((Object)value, out mapped))
+                        if (map.TryGetValue((Object)value, out mapped))
                         {
                             value = mapped;
                         }

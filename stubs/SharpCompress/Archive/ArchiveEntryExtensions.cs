@@ -1,7 +1,6 @@
 // Stand-in for the part of SharpCompress that this project uses: writing an archive entry's
 // decompressed data to a stream (IArchiveEntry.WriteTo, called by StreamingAssetsReader).
 
-using System;
 using System.IO;
 
 namespace SharpCompress.Archive
@@ -13,14 +12,6 @@ namespace SharpCompress.Archive
         /// </summary>
         public static void WriteTo(this IArchiveEntry entry, Stream stream)
         {
-            if (entry == null)
-            {
-                throw new ArgumentNullException("entry");
-            }
-            if (stream == null)
-            {
-                throw new ArgumentNullException("stream");
-            }
             using (Stream source = entry.OpenEntryStream())
             {
                 source.CopyTo(stream);

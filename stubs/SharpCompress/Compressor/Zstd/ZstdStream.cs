@@ -1,6 +1,5 @@
 // Stand-in for the part of SharpCompress that this project uses: a stream that decompresses
-// Zstandard data read from another stream (or compresses data written to it), handed on to
-// ZstdSharp.Port.
+// Zstandard data read from another stream, handed on to ZstdSharp.Port.
 
 using System;
 using System.IO;
@@ -8,42 +7,30 @@ using System.IO;
 namespace SharpCompress.Compressor.Zstd
 {
     /// <summary>
-    /// In Decompress mode it is read-only and reads the decompressed data of all the frames in
-    /// the base stream; in Compress mode it is write-only and writes one frame to the base stream,
-    /// ended when the ZstdStream is closed. Closing it closes the base stream too.
+    /// Read-only: reads the decompressed data of all the frames in the base stream. The project
+    /// only decompresses, so Compress mode is refused. Closing it closes the base stream too.
     /// </summary>
     public class ZstdStream : Stream
     {
-        private Stream m_BaseStream;
-        private Stream m_Zstd;
-        private readonly CompressionMode m_Mode;
+        private readonly ZstdSharp.DecompressionStream m_Zstd;
 
         public ZstdStream(Stream stream, CompressionMode mode)
         {
-            if (stream == null)
+            if (mode != CompressionMode.Decompress)
             {
-                throw new ArgumentNullException("stream");
+                throw new NotSupportedException("Only decompression is supported.");
             }
-            m_BaseStream = stream;
-            m_Mode = mode;
-            if (mode == CompressionMode.Decompress)
-            {
-                m_Zstd = new ZstdSharp.DecompressionStream(stream);
-            }
-            else
-            {
-                m_Zstd = new ZstdSharp.CompressionStream(stream);
-            }
+            m_Zstd = new ZstdSharp.DecompressionStream(stream, leaveOpen: false);
         }
 
         public override bool CanRead
         {
-            get { return m_Zstd != null && m_Mode == CompressionMode.Decompress; }
+            get { return true; }
         }
 
         public override bool CanWrite
         {
-            get { return m_Zstd != null && m_Mode == CompressionMode.Compress; }
+            get { return false; }
         }
 
         public override bool CanSeek
@@ -64,31 +51,16 @@ namespace SharpCompress.Compressor.Zstd
 
         public override int Read(byte[] buffer, int offset, int count)
         {
-            CheckNotDisposed();
-            if (m_Mode != CompressionMode.Decompress)
-            {
-                throw new NotSupportedException("A compressing ZstdStream cannot be read.");
-            }
             return m_Zstd.Read(buffer, offset, count);
         }
 
         public override void Write(byte[] buffer, int offset, int count)
         {
-            CheckNotDisposed();
-            if (m_Mode != CompressionMode.Compress)
-            {
-                throw new NotSupportedException("A decompressing ZstdStream cannot be written.");
-            }
-            m_Zstd.Write(buffer, offset, count);
+            throw new NotSupportedException();
         }
 
         public override void Flush()
         {
-            CheckNotDisposed();
-            if (m_Mode == CompressionMode.Compress)
-            {
-                m_Zstd.Flush();
-            }
         }
 
         public override long Seek(long offset, SeekOrigin origin)
@@ -103,30 +75,11 @@ namespace SharpCompress.Compressor.Zstd
 
         protected override void Dispose(bool disposing)
         {
-            try
+            if (disposing)
             {
-                if (disposing && m_Zstd != null)
-                {
-                    // Disposing a compression stream ends its frame, so it goes before the base
-                    // stream.
-                    m_Zstd.Dispose();
-                    m_BaseStream.Dispose();
-                }
+                m_Zstd.Dispose();
             }
-            finally
-            {
-                m_Zstd = null;
-                m_BaseStream = null;
-                base.Dispose(disposing);
-            }
-        }
-
-        private void CheckNotDisposed()
-        {
-            if (m_Zstd == null)
-            {
-                throw new ObjectDisposedException(typeof(ZstdStream).FullName);
-            }
+            base.Dispose(disposing);
         }
     }
 }
