@@ -150,7 +150,7 @@ public static class StreamingAssetsReader
             IArchiveEntry entry = null;
             if (s_ObbEntries.TryGetValue(key, out entry))
             {
-                var length = entry.CompressionType == CompressionType.None ? entry.Size : entry.CompressedSize;
+                var length = entry.Size;
                 result = new byte[length];
                 using (var ms = new MemoryStream(result))
                 {

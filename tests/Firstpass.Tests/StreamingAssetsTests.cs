@@ -59,6 +59,10 @@ namespace Firstpass.Tests
                 AddStored(zip, "assets/" + StreamingAssetsReader.zdictFileName, dict);
                 AddStored(zip, "assets/AssetBundles/d", dictPacked);
                 AddStored(zip, "assets/notes.txt", Bytes.Of("from the obb"));
+                using (Stream s = zip.CreateEntry("assets/docs/readme.txt", CompressionLevel.Optimal).Open())
+                {
+                    s.Write(text, 0, text.Length);
+                }
             }
             SetStreamingAssets(obb + "!/assets");
             StreamingAssetsReader.Init();
@@ -66,6 +70,7 @@ namespace Firstpass.Tests
             Assert.True(StreamingAssetsReader.DecompressTo("AssetBundles/d", Output("d"), false));
             Assert.Equal(text, File.ReadAllBytes(Output("d")));
             Assert.Equal("from the obb", StreamingAssetsReader.LoadAsUTF8String("notes.txt"));
+            Assert.Equal(text, StreamingAssetsReader.LoadAllBytes("docs/readme.txt"));
             Assert.Null(StreamingAssetsReader.LoadAllBytes("missing"));
         }
 
