@@ -48,6 +48,15 @@ namespace UnityEngine
             s_PendingKeysUp.Add(key);
         }
 
+        /// <summary>Sends OnApplicationFocus, as when the player leaves the game (false) or comes back.</summary>
+        public static void SetFocus(bool focus)
+        {
+            foreach (Behaviour b in LiveBehaviours())
+            {
+                Invoke(b, "OnApplicationFocus", focus);
+            }
+        }
+
         internal static bool IsKeyUp(KeyCode key)
         {
             return s_KeysUp.Contains(key);

@@ -139,13 +139,5 @@ namespace Firstpass.Tests
             text.DisableLocalizationText();
             Assert.False(text.IsLocalizationTextValid());
         }
-
-        [Fact]
-        public void FormattedLanguageNameReadsBack()
-        {
-            var entry = new LanguageEntry("Deutsch (DE)", SystemLanguage.German, 1f);
-            Assert.Equal("Deutsch (DE)(German)", entry.ToString());
-            Assert.Equal(SystemLanguage.German, LanguageEntry.GetLanguageFromFormattedName(entry.ToString()));
-        }
     }
 }

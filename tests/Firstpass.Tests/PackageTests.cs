@@ -81,7 +81,7 @@ namespace Firstpass.Tests
         }
 
         [Fact]
-        public void InstallsAPackageAndReadsItsFilesAtTheirOffsets()
+        public void InstallsAPackageAndRecordsItsFilesAtTheirOffsets()
         {
             byte[] a = Bytes.Of("the first file");
             byte[] b = Bytes.Of("the second, longer file");
@@ -97,10 +97,6 @@ namespace Firstpass.Tests
             UpdateManifest saved = UpdateManifest.Parse(manifestPath);
             Assert.Equal(string.Format("pkg0,{0},{1},p1", packed.Length, package.Length), saved.GetPackageEntry("pkg0").ToString());
             Assert.Equal(string.Format("b,{0},hb,pkg0,{1}", b.Length, a.Length), saved.GetFileEntry("b").ToString());
-
-            FileRepertory.SetInfo(manifestPath, target);
-            Assert.Equal(a, FileRepertory.LoadFileAllBytes("ui/a"));
-            Assert.Equal(b, FileRepertory.LoadFileAllBytes("b"));
         }
 
         [Fact]

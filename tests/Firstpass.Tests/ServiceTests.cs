@@ -46,9 +46,10 @@ namespace Firstpass.Tests
         }
 
         [Fact]
-        public void WithoutServerListOrCacheTheUpdateReportsANetworkError()
+        public void AServerListThatCannotBeReadStopsTheUpdateWithANetworkError()
         {
-            server.Put("/firstpass_serverlist.bytes", (byte[])null);
+            // The CDN server is read before the second line fails, and there is no cache.
+            PutServerList(ServerLine(1, server.url, FirstpassServerType.HotUpdate, FirstpassNetworkType.Inner), "not a server");
             WriteGamePackage();
             PutCdn(PackageVersion);
 
@@ -125,7 +126,7 @@ namespace Firstpass.Tests
         /// Runs a launch until the game has started and an error was logged (the footstep
         /// server answers 404); returns what a registered callback heard.
         /// </summary>
-        List<string> LaunchUntilAnError()
+        List<string> LaunchUntilAnError(Action whileRunning = null)
         {
             var heard = new List<string>();
             Log.LogCallbackDelegate onLog = (condition, stackTrace, type) =>
@@ -139,6 +140,11 @@ namespace Firstpass.Tests
             try
             {
                 GameStart start = StartGame();
+                Host.Step();
+                if (whileRunning != null)
+                {
+                    whileRunning();
+                }
                 Assert.True(Host.RunUntil(() => !start && heard.ToArray().Any(h => h.StartsWith("Error")), 10f));
             }
             finally
@@ -148,10 +154,19 @@ namespace Firstpass.Tests
             return heard;
         }
 
+        /// <summary>log.txt as it is on disk, also while the log still writes it.</summary>
+        string LogFileText()
+        {
+            using (var reader = new StreamReader(new FileStream(Path.Combine(persistent, "log.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
         /// <summary>The level of each entry of log.txt, such as "Log" for "[Log][time]text".</summary>
         string[] LogFileLevels()
         {
-            return File.ReadAllLines(Path.Combine(persistent, "log.txt"))
+            return LogFileText().Split('\n')
                 .Select(line => Regex.Match(line, @"^\[(\w+)\]\[\d{4}-\d\d-\d\d "))
                 .Where(m => m.Success)
                 .Select(m => m.Groups[1].Value)
@@ -166,7 +181,17 @@ namespace Firstpass.Tests
             WriteGamePackage();
             PutCdn(PackageVersion);
 
-            List<string> heard = LaunchUntilAnError();
+            List<string> heard = LaunchUntilAnError(() =>
+            {
+                // Each frame of GameStart writes the queue: most of a long line is on disk unflushed.
+                Debug.Log(new string('x', 10000));
+                Host.Step();
+                Assert.Contains(new string('x', 4000), LogFileText());
+                // Losing the focus flushes the rest.
+                Debug.Log("before the focus is lost");
+                Host.SetFocus(false);
+                Assert.Contains("]before the focus is lost", LogFileText());
+            });
             // GameStart, which wrote the queue each frame, is gone: closing the log writes this.
             Debug.Log("logged by the game");
             Log.Close();
@@ -177,7 +202,7 @@ namespace Firstpass.Tests
             Assert.Contains("Log", levels);
             Assert.Contains("Warning", levels);
             Assert.Contains("Error", levels);
-            Assert.Contains("]logged by the game", File.ReadAllText(Path.Combine(persistent, "log.txt")));
+            Assert.Contains("]logged by the game", LogFileText());
         }
 
         [Fact]
@@ -189,6 +214,9 @@ namespace Firstpass.Tests
             PutCdn(PackageVersion);
 
             List<string> heard = LaunchUntilAnError();
+            // The log's own calls are filtered too.
+            Log.Print("printed");
+            Log.Warning("warned");
             Log.Close();
 
             Assert.All(heard, h => Assert.StartsWith("Error", h));

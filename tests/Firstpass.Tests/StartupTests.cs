@@ -21,6 +21,7 @@ namespace Firstpass.Tests
         // The English texts of src/Resources/Language/English/Firstpass.txt.
         protected const string FailedNetworkText = "Network error. Check the connection and try again.";
         protected const string FailedIOText = "Could not write the game files. Check the free storage and try again.";
+        protected const string FailedUnknownText = "The update failed. Please try again.";
         protected const string FailedVersionText = "A new version of the game is out. Please download it from the store.";
         protected const string QueryExitText = "Quit the game?";
 
@@ -186,7 +187,7 @@ namespace Firstpass.Tests
         }
 
         [Fact]
-        public void InstallsThePackageAndReinstallsWhenAnUpdatedFileIsMissing()
+        public void InstallsThePackageAndReinstallsWhenAFileIsMissingOrThePackageChanges()
         {
             byte[] updated = Bytes(200, 2);
             WriteGamePackage(("data/a", Bytes(100, 1)));
@@ -197,6 +198,7 @@ namespace Firstpass.Tests
             Assert.Equal("1.0.1.202402011200", PlayerPrefs.GetString("DRIVER_GameVersion"));
             Assert.Equal(GameSign.PackageFlag.FULL_PACKAGE_FLAG, PlayerPrefs.GetInt("DRIVER_GamePackageFlag", -1));
             Assert.Equal(1, PlayerPrefs.GetInt("DRIVER_IsPackageComplete"));
+            PlayerPrefs.SetInt(FirstPlayerPrefKeys.IsActiveUpdate, 1);
 
             // The file updated from the CDN is lost: the next launch reinstalls the package, and
             // the update after it brings the file back.
@@ -207,6 +209,13 @@ namespace Firstpass.Tests
 
             Assert.Equal(updated, File.ReadAllBytes(file));
             Assert.Equal("1.0.1.202402011200", PlayerPrefs.GetString("DRIVER_GameVersion"));
+            Assert.False(PlayerPrefs.HasKey(FirstPlayerPrefKeys.IsActiveUpdate));
+
+            // A new package version installs again, over the CDN's older version.
+            WritePackage("1.0.2\n202403011200\n", new Dictionary<string, byte[]> { { "Assembly-CSharp.bytes", GameAssembly() } });
+            Relaunch();
+            AssertStarted(StartGame());
+            Assert.Equal("1.0.2.202403011200", PlayerPrefs.GetString("DRIVER_OriginalGameVersion"));
         }
 
         [Fact]

@@ -25,6 +25,8 @@ namespace Firstpass.Tests
         protected readonly string persistent;
         protected readonly string streaming;
 
+        static object[] s_ConfigValues;
+
         [DllImport("libc", EntryPoint = "setenv")]
         static extern int setenv(string name, string value, int overwrite);
 
@@ -83,21 +85,21 @@ namespace Firstpass.Tests
             SetStatic(typeof(FirstpassMessageBox), "messageBoxList", new List<FirstpassMessageBox>());
             SetStatic(typeof(OverridedConfig), "s_AdditionalLanguages", new List<string>());
             GameStart.isShowingExitBox = false;
-            ReadConfig();
+            RestoreConfig();
             Debug.logger.filterLogType = LogType.Log;
         }
 
-        /// <summary>Sets Config as its settings file has it, so one test's changes do not reach the next.</summary>
-        static void ReadConfig()
+        /// <summary>
+        /// Sets Config back to what it loaded from its settings file on first use, so one test's
+        /// changes do not reach the next.
+        /// </summary>
+        static void RestoreConfig()
         {
-            string json = File.ReadAllText(Path.Combine(Application.dataPath, "Resources", "Config.json"));
-            using (System.Text.Json.JsonDocument settings = System.Text.Json.JsonDocument.Parse(json))
+            FieldInfo[] fields = typeof(Config).GetFields(BindingFlags.Public | BindingFlags.Static);
+            s_ConfigValues = s_ConfigValues ?? Array.ConvertAll(fields, field => field.GetValue(null));
+            for (int i = 0; i < fields.Length; i++)
             {
-                foreach (FieldInfo field in typeof(Config).GetFields(BindingFlags.Public | BindingFlags.Static))
-                {
-                    string value = settings.RootElement.GetProperty(field.Name).GetRawText();
-                    field.SetValue(null, System.Text.Json.JsonSerializer.Deserialize(value, field.FieldType));
-                }
+                fields[i].SetValue(null, s_ConfigValues[i]);
             }
         }
 

@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -25,6 +27,14 @@ namespace Firstpass.Tests
             GameStart start = StartGame();
             Assert.Equal("An update of 2KB is ready. Download it now?", WaitForBox());
             Assert.Equal("Download", ButtonLabel("OKButton"));
+            Answer("CancelButton");
+            Assert.True(Host.hasQuit);
+
+            // The next launch asks again.
+            Relaunch();
+            Config.HotupdateTipsThreshold = 0.001f;
+            start = StartGame();
+            Assert.Equal("An update of 2KB is ready. Download it now?", WaitForBox());
             Answer("OKButton");
             Assert.True(Host.RunUntil(() => PanelText("VersionText") == "Version 1.0.1 (202402011200)", 10f));
             AssertStarted(start);
@@ -49,9 +59,18 @@ namespace Firstpass.Tests
             server.Put(path, (byte[])null);
 
             GameStart start = StartGame();
-            Assert.Equal(FailedNetworkText, WaitForBox());
+            // No download here throws other than an IO error: the updater is handed an
+            // unexpected exception, as its download loop would.
+            Updater updater = null;
+            Assert.True(Host.RunUntil(() => (updater = GameObject.Find("HotUpdatePanel(Clone)")?.GetComponent<Updater>()) != null, 10f));
+            typeof(Updater).GetMethod("HandleException", BindingFlags.Instance | BindingFlags.NonPublic, new[] { typeof(Exception) })
+                .Invoke(updater, new object[] { new InvalidOperationException() });
+            Assert.Equal(FailedUnknownText, WaitForBox());
             Assert.Equal("Retry", ButtonLabel("OKButton"));
             Assert.Equal("Quit", ButtonLabel("CancelButton"));
+
+            Answer("OKButton");
+            Assert.Equal(FailedNetworkText, WaitForBox());
 
             // Retried, the download is cut short: it fails its size check and is not kept.
             server.Put(path, Bytes(150, 2));
