@@ -16,10 +16,6 @@ namespace SimpleJSON
         /// </summary>
         public static JSONNode Parse(string aJSON)
         {
-            if (aJSON == null)
-            {
-                throw new ArgumentNullException("aJSON");
-            }
             var parser = new Parser(aJSON);
             parser.SkipWhiteSpace();
             if (parser.AtEnd)

@@ -1,12 +1,10 @@
-// Stand-in for the part of SimpleJSON that this project uses: the tag byte that starts each
-// node's binary form (JSONNode.Serialize).
+// Stand-in for the part of SimpleJSON that this project uses: the tag byte that starts an
+// array's binary form (JSONArray.Serialize).
 
 namespace SimpleJSON
 {
     public enum JSONBinaryTag
     {
-        Array = 1,
-        Class = 2,
-        Value = 3
+        Array = 1
     }
 }

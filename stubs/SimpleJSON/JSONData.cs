@@ -1,8 +1,6 @@
 // Stand-in for the part of SimpleJSON that this project uses: a JSON value (string, number, true,
 // false or null), kept as its text.
 
-using System.IO;
-
 namespace SimpleJSON
 {
     public class JSONData : JSONNode
@@ -29,16 +27,11 @@ namespace SimpleJSON
 
         /// <summary>
         /// The value's text: the string itself, or a number, true or false as written in the
-        /// JSON; null for JSON's null. Setting it makes the value a string.
+        /// JSON; null for JSON's null.
         /// </summary>
         public override string Value
         {
             get { return m_Data; }
-            set
-            {
-                m_Data = value;
-                m_IsLiteral = false;
-            }
         }
 
         public override string ToString()
@@ -48,25 +41,6 @@ namespace SimpleJSON
                 return m_Data == null ? "null" : m_Data;
             }
             return "\"" + Escape(m_Data) + "\"";
-        }
-
-        public override string ToString(string aPrefix)
-        {
-            return ToString();
-        }
-
-        public override string ToJSON(int prefix)
-        {
-            return ToString();
-        }
-
-        /// <summary>
-        /// Layout: the Value tag byte, then the text as a BinaryWriter string (null as empty).
-        /// </summary>
-        public override void Serialize(BinaryWriter aWriter)
-        {
-            aWriter.Write((byte)JSONBinaryTag.Value);
-            aWriter.Write(m_Data == null ? "" : m_Data);
         }
     }
 }

@@ -16,12 +16,6 @@ namespace SimpleJSON
         public override string Value
         {
             get { return null; }
-            set { }
-        }
-
-        public override string ToString()
-        {
-            return "";
         }
     }
 }

@@ -31,7 +31,6 @@ namespace SimpleJSON
         public virtual string Value
         {
             get { return ""; }
-            set { }
         }
 
         public virtual int Count
@@ -68,13 +67,8 @@ namespace SimpleJSON
         }
 
         /// <summary>
-        /// The node as JSON on one line.
-        /// </summary>
-        public abstract override string ToString();
-
-        /// <summary>
         /// The node as JSON over several lines, each child line starting with aPrefix and three
-        /// more spaces.
+        /// more spaces (JSONArray); the other nodes give ToString().
         /// </summary>
         public virtual string ToString(string aPrefix)
         {
@@ -82,7 +76,8 @@ namespace SimpleJSON
         }
 
         /// <summary>
-        /// The node as indented JSON, prefix being the nesting depth.
+        /// The node as indented JSON, prefix being the nesting depth (JSONArray); the other nodes
+        /// give ToString().
         /// </summary>
         public virtual string ToJSON(int prefix)
         {
@@ -90,7 +85,8 @@ namespace SimpleJSON
         }
 
         /// <summary>
-        /// Writes the node's binary form: a JSONBinaryTag byte, then the node's content.
+        /// Writes the node's binary form: a JSONBinaryTag byte, then the node's content (JSONArray);
+        /// the other nodes write nothing.
         /// </summary>
         public virtual void Serialize(BinaryWriter aWriter)
         {
@@ -146,11 +142,6 @@ namespace SimpleJSON
                 }
             }
             return result.ToString();
-        }
-
-        public static implicit operator JSONNode(string s)
-        {
-            return new JSONData(s);
         }
 
         /// <summary>

@@ -91,43 +91,24 @@ namespace UnityEngine
             return new Color32((byte)(a.r + (b.r - a.r) * t), (byte)(a.g + (b.g - a.g) * t),
                 (byte)(a.b + (b.b - a.b) * t), (byte)(a.a + (b.a - a.a) * t));
         }
-
-        public override string ToString()
-        {
-            return string.Format("RGBA({0}, {1}, {2}, {3})", r, g, b, a);
-        }
     }
 
     public struct Vector2
     {
-        public float x;
-        public float y;
-
-        public Vector2(float x, float y)
-        {
-            this.x = x;
-            this.y = y;
-        }
     }
 
     public struct Vector3
     {
-        public float x;
         public float y;
-        public float z;
 
         public Vector3(float x, float y, float z = 0f)
         {
-            this.x = x;
             this.y = y;
-            this.z = z;
         }
     }
 
     public struct Bounds
     {
-        public Vector3 center;
-        public Vector3 size;
     }
 
     public class Mesh : Object

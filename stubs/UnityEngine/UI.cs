@@ -51,23 +51,11 @@ namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour
     {
-        protected virtual void Awake()
-        {
-        }
-
         protected virtual void OnEnable()
         {
         }
 
-        protected virtual void Start()
-        {
-        }
-
         protected virtual void OnDisable()
-        {
-        }
-
-        protected virtual void OnDestroy()
         {
         }
 
@@ -82,22 +70,13 @@ namespace UnityEngine
 {
     public enum TextAnchor
     {
-        UpperLeft,
-        UpperCenter,
-        UpperRight,
-        MiddleLeft,
-        MiddleCenter,
-        MiddleRight,
-        LowerLeft,
-        LowerCenter,
-        LowerRight
+        MiddleCenter = 4
     }
 
     public struct UIVertex
     {
         public Vector3 position;
         public Color32 color;
-        public Vector2 uv0;
     }
 
     public sealed class Canvas : Behaviour
@@ -178,14 +157,10 @@ namespace UnityEngine.UI
 
     public class Selectable : UIBehaviour
     {
-        [SerializeField]
-        Graphic m_TargetGraphic;
-
-        /// <summary>Unset, it is the graphic on the same object, as the editor sets it.</summary>
+        /// <summary>The graphic on the same object, as the editor sets it.</summary>
         public Graphic targetGraphic
         {
-            get { return m_TargetGraphic ? m_TargetGraphic : GetComponent<Graphic>(); }
-            set { m_TargetGraphic = value; }
+            get { return GetComponent<Graphic>(); }
         }
     }
 
@@ -251,7 +226,6 @@ namespace UnityEngine.UI
             UIVertex v = new UIVertex();
             v.position = position;
             v.color = color;
-            v.uv0 = uv0;
             m_Vertices.Add(v);
         }
 

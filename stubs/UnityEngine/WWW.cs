@@ -50,11 +50,6 @@ namespace UnityEngine
             get { return m_IsDone ? m_Bytes : new byte[0]; }
         }
 
-        public string text
-        {
-            get { return System.Text.Encoding.UTF8.GetString(bytes); }
-        }
-
         async Task Load()
         {
             try

@@ -1,13 +1,11 @@
-// Stand-in for the part of SharpCompress that this project uses: an opened archive, listing its
-// entries.
+// Stand-in for the part of SharpCompress that this project uses: an opened archive (ZipArchive),
+// as IArchiveEntry.Archive gives it.
 
 using System;
-using System.Collections.Generic;
 
 namespace SharpCompress.Archive
 {
     public interface IArchive : IDisposable
     {
-        IEnumerable<IArchiveEntry> Entries { get; }
     }
 }

@@ -9,11 +9,6 @@ namespace SharpCompress.Common
     public interface IEntry
     {
         /// <summary>
-        /// The entry's full path inside the archive.
-        /// </summary>
-        string Key { get; }
-
-        /// <summary>
         /// The entry's size once decompressed.
         /// </summary>
         long Size { get; }

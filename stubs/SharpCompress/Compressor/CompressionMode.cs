@@ -5,7 +5,6 @@ namespace SharpCompress.Compressor
 {
     public enum CompressionMode
     {
-        Compress,
         Decompress
     }
 }

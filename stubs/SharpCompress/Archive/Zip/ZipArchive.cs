@@ -42,20 +42,11 @@ namespace SharpCompress.Archive.Zip
         }
 
         /// <summary>
-        /// Opens the ZIP file at filePath for reading. Encrypted archives are not supported, so
-        /// password must be null or empty.
+        /// Opens the ZIP file at filePath for reading. Encrypted archives are not supported: the
+        /// caller passes a null password.
         /// </summary>
         public static ZipArchive Open(string filePath, string password)
         {
-            if (filePath == null)
-            {
-                throw new ArgumentNullException("filePath");
-            }
-            if (!string.IsNullOrEmpty(password))
-            {
-                throw new NotSupportedException("Password-protected ZIP archives are not supported.");
-            }
-
             FileStream file = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
             try
             {
@@ -73,15 +64,6 @@ namespace SharpCompress.Archive.Zip
         /// end with '/').
         /// </summary>
         public IEnumerable<ZipArchiveEntry> Entries
-        {
-            get
-            {
-                CheckNotDisposed();
-                return m_Entries;
-            }
-        }
-
-        IEnumerable<IArchiveEntry> IArchive.Entries
         {
             get
             {

@@ -10,14 +10,14 @@ namespace SharpCompress.Compressor.Zstd
     /// <summary>
     /// Not thread-safe: callers share one instance under a lock.
     /// </summary>
-    public class Decompressor : IDisposable
+    public class Decompressor
     {
         // ZSTD_CONTENTSIZE_UNKNOWN and ZSTD_CONTENTSIZE_ERROR.
         private const ulong ContentSizeUnknown = ulong.MaxValue;
         private const ulong ContentSizeError = ulong.MaxValue - 1;
 
         private readonly byte[] m_Dictionary;
-        private ZstdSharp.Decompressor m_Decompressor;
+        private readonly ZstdSharp.Decompressor m_Decompressor;
 
         public Decompressor(DecompressionOptions options)
         {
@@ -30,21 +30,12 @@ namespace SharpCompress.Compressor.Zstd
         }
 
         /// <summary>
-        /// Decompresses all the Zstandard frames in data. Throws when the output would be longer
-        /// than maxSize bytes; ulong.MaxValue means no limit. Frames that do not record their
-        /// content size are decompressed as a stream.
+        /// Decompresses all the Zstandard frames in data. maxSize is not checked: every caller
+        /// passes ulong.MaxValue, no limit. Frames that do not record their content size are
+        /// decompressed as a stream.
         /// </summary>
         public byte[] Unwrap(byte[] data, ulong maxSize)
         {
-            if (data == null)
-            {
-                throw new ArgumentNullException("data");
-            }
-            if (m_Decompressor == null)
-            {
-                throw new ObjectDisposedException(typeof(Decompressor).FullName);
-            }
-
             ulong size = FindDecompressedSize(data);
             if (size == ContentSizeError)
             {
@@ -52,11 +43,7 @@ namespace SharpCompress.Compressor.Zstd
             }
             if (size == ContentSizeUnknown)
             {
-                return UnwrapByStream(data, maxSize);
-            }
-            if (size > maxSize)
-            {
-                throw new InvalidDataException(string.Format("The decompressed data ({0} bytes) is longer than the limit of {1} bytes.", size, maxSize));
+                return UnwrapByStream(data);
             }
             if (size > (ulong)Array.MaxLength)
             {
@@ -72,15 +59,6 @@ namespace SharpCompress.Compressor.Zstd
             return output;
         }
 
-        public void Dispose()
-        {
-            if (m_Decompressor != null)
-            {
-                m_Decompressor.Dispose();
-                m_Decompressor = null;
-            }
-        }
-
         /// <summary>
         /// The sum of the content sizes that the frames record, ContentSizeUnknown when a frame
         /// does not record it, ContentSizeError when data is not Zstandard frames.
@@ -93,7 +71,7 @@ namespace SharpCompress.Compressor.Zstd
             }
         }
 
-        private byte[] UnwrapByStream(byte[] data, ulong maxSize)
+        private byte[] UnwrapByStream(byte[] data)
         {
             using (var input = new MemoryStream(data, false))
             using (var zstd = new ZstdSharp.DecompressionStream(input))
@@ -107,10 +85,6 @@ namespace SharpCompress.Compressor.Zstd
                 int count;
                 while ((count = zstd.Read(buffer, 0, buffer.Length)) != 0)
                 {
-                    if ((ulong)output.Length + (ulong)count > maxSize)
-                    {
-                        throw new InvalidDataException(string.Format("The decompressed data is longer than the limit of {0} bytes.", maxSize));
-                    }
                     output.Write(buffer, 0, count);
                 }
                 return output.ToArray();

@@ -7,8 +7,8 @@ using System.IO;
 namespace SharpCompress.Compressor.Zstd
 {
     /// <summary>
-    /// Read-only: reads the decompressed data of all the frames in the base stream. The project
-    /// only decompresses, so Compress mode is refused. Closing it closes the base stream too.
+    /// Read-only: reads the decompressed data of all the frames in the base stream (the project
+    /// only decompresses). Closing it closes the base stream too.
     /// </summary>
     public class ZstdStream : Stream
     {
@@ -16,10 +16,6 @@ namespace SharpCompress.Compressor.Zstd
 
         public ZstdStream(Stream stream, CompressionMode mode)
         {
-            if (mode != CompressionMode.Decompress)
-            {
-                throw new NotSupportedException("Only decompression is supported.");
-            }
             m_Zstd = new ZstdSharp.DecompressionStream(stream, leaveOpen: false);
         }
 
