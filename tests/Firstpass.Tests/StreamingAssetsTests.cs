@@ -56,13 +56,10 @@ namespace Firstpass.Tests
             string obb = Path.Combine(root, "main.obb");
             using (ZipArchive zip = ZipFile.Open(obb, ZipArchiveMode.Create))
             {
-                AddStored(zip, "assets/" + StreamingAssetsReader.zdictFileName, dict);
-                AddStored(zip, "assets/AssetBundles/d", dictPacked);
-                AddStored(zip, "assets/notes.txt", Bytes.Of("from the obb"));
-                using (Stream s = zip.CreateEntry("assets/docs/readme.txt", CompressionLevel.Optimal).Open())
-                {
-                    s.Write(text, 0, text.Length);
-                }
+                AddEntry(zip, "assets/" + StreamingAssetsReader.zdictFileName, dict);
+                AddEntry(zip, "assets/AssetBundles/d", dictPacked);
+                AddEntry(zip, "assets/notes.txt", Bytes.Of("from the obb"));
+                AddEntry(zip, "assets/docs/readme.txt", text, CompressionLevel.Optimal);
             }
             SetStreamingAssets(obb + "!/assets");
             StreamingAssetsReader.Init();
@@ -74,9 +71,9 @@ namespace Firstpass.Tests
             Assert.Null(StreamingAssetsReader.LoadAllBytes("missing"));
         }
 
-        static void AddStored(ZipArchive zip, string key, byte[] data)
+        static void AddEntry(ZipArchive zip, string key, byte[] data, CompressionLevel level = CompressionLevel.NoCompression)
         {
-            using (Stream s = zip.CreateEntry(key, CompressionLevel.NoCompression).Open())
+            using (Stream s = zip.CreateEntry(key, level).Open())
             {
                 s.Write(data, 0, data.Length);
             }
