@@ -292,7 +292,8 @@ public class Updater : MonoBehaviour
                 yield break;
             }
             // Delete old files as the old is bound with the content
-            CleanOldFiles(filesToUpdate, targetManifest);
+            if (targetManifest != null)
+                CleanOldFiles(filesToUpdate, targetManifest);
         }
 
         // Must be computed before the update content is shown, because the player is told this

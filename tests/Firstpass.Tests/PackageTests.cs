@@ -117,6 +117,20 @@ namespace Firstpass.Tests
             Assert.Equal(1, handled);
             Assert.False(UpdateManifest.Parse(manifestPath).ContainsPackageEntry("pkg0"));
         }
+
+        [Fact]
+        public void FileModeWithNoLocalManifestDownloadsAndRecordsTheFiles()
+        {
+            byte[] a = Bytes.Of("a loose file");
+            server.Put("/manifest.bytes", string.Format("0\n1\nui/a,{0},ha\n", a.Length));
+            server.Put("/AssetBundles/ui/a", a);
+
+            Updater updater = RunUpdater(u => u.isPackageUpdate = false);
+
+            Assert.Equal(Updater.ExecuteState.Finished, updater.excuteState);
+            Assert.Equal(a, File.ReadAllBytes(Path.Combine(target, "ui/ha")));
+            Assert.Equal("ui/a,12,ha", UpdateManifest.Parse(manifestPath).GetFileEntry("ui/a").ToString());
+        }
     }
 
     public class FileRepertoryTests : LaunchTest
