@@ -94,7 +94,7 @@ public class Gradient : BaseMeshEffect
             vh.PopulateUIVertex(ref vertex, i);
             // The blend factor is the vertex's height within the span. For example, minY -50, maxY
             // 50 and y 0 give 0.5, halfway between the colours.
-            vertex.color = Color32.Lerp(m_BottomColor, m_TopColor, (vertex.position.y - minY) /  range);
+            vertex.color = Color32.Lerp(m_BottomColor, m_TopColor, range > 0 ? (vertex.position.y - minY) / range : 0f);
             vh.SetUIVertex(vertex, i);
         }
     }

@@ -251,6 +251,11 @@ public static class StreamingAssetsReader
         {
             DeinitObbArchive();
         }
+        // The shared decompressor's native context is released; the next Init makes a new one.
+        lock (s_SmallFileDecompress)
+        {
+            s_SmallFileDecompress.Dispose();
+        }
 
         s_Init = false;
     }

@@ -52,9 +52,9 @@ public class StreamingDecompressor
     public void AddTarget(Target newTarget)
     {
         // A target whose assetPath is already listed is ignored, even if its targetPath differs.
-        if (!ContainsTarget(newTarget.assetPath))
+        lock (m_Targets)
         {
-            lock (m_Targets)
+            if (!ContainsTarget(newTarget.assetPath))
             {
                 m_Targets.Add(newTarget);
             }

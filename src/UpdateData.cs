@@ -466,10 +466,10 @@ public class UpdateManifest
         {
             return null;
         }
-        FileStream fs = new FileStream(filePath, FileMode.Open);
-        var m = Parse(fs);
-        fs.Close();
-        return m;
+        using (FileStream fs = new FileStream(filePath, FileMode.Open))
+        {
+            return Parse(fs);
+        }
     }
 
     public static UpdateManifest Parse(byte[] bytes)

@@ -364,10 +364,9 @@ namespace Localization {
 			var key2 = p2.Key;
 			var length1 = key1.Length;
 			var length2 = key2.Length;
-			// Equal lengths use string.CompareTo, which is culture-sensitive; unequal lengths
-			// compare char codes.
+			// Equal lengths compare char codes, as unequal lengths do, not culture rules.
 			if (length1 == length2) {
-				return key1.CompareTo(key2);
+				return string.CompareOrdinal(key1, key2);
 			}
 			for (int i = 0; i < length1 && i < length2; i++) {
 				char c1 = key1[i];

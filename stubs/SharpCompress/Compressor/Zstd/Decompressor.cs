@@ -10,7 +10,7 @@ namespace SharpCompress.Compressor.Zstd
     /// <summary>
     /// Not thread-safe: callers share one instance under a lock.
     /// </summary>
-    public class Decompressor
+    public class Decompressor : IDisposable
     {
         // ZSTD_CONTENTSIZE_UNKNOWN and ZSTD_CONTENTSIZE_ERROR.
         private const ulong ContentSizeUnknown = ulong.MaxValue;
@@ -57,6 +57,11 @@ namespace SharpCompress.Compressor.Zstd
                 throw new InvalidDataException(string.Format("Decompressed {0} bytes where the frames record {1}.", written, size));
             }
             return output;
+        }
+
+        public void Dispose()
+        {
+            m_Decompressor.Dispose();
         }
 
         /// <summary>
