@@ -47,12 +47,12 @@ public static class AdditionalLanguageSupport
     {
         // A name containing ';' comes back from GetAll as several names.
         var value = string.Join(";", allSupportedLanguages);
-        PlayerPrefs.SetString("DRIVER_AdditionSupportedLanguages", value);
+        PlayerPrefs.SetString(FirstPlayerPrefKeys.AdditionSupportedLanguages, value);
     }
 
     public static string[] GetAll()
     {
-        var value = PlayerPrefs.GetString("DRIVER_AdditionSupportedLanguages", string.Empty);
+        var value = PlayerPrefs.GetString(FirstPlayerPrefKeys.AdditionSupportedLanguages, string.Empty);
         if (string.IsNullOrEmpty(value))
         {
             return new string[0];

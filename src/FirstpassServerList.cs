@@ -131,7 +131,7 @@ public static class FirstpassServers
         string url = HotUpdateURLs.EncodeURL(firstpassServerListURL, DateTime.Now);
         Debug.LogFormat("Downloading '{0}'...", url);
 
-        using (TimeoutWWW www = new TimeoutWWW(url, 10f))
+        using (TimeoutWWW www = new TimeoutWWW(url, TimeoutWWW.defaultTimeout))
         {
             foreach (var wwwProgress in www.CheckLoad())
                 yield return wwwProgress;

@@ -140,7 +140,7 @@ public class GameVersion : IEquatable<GameVersion>
 
 	public static GameVersion LoadFromPlayerPrefs ()
 	{
-		return LoadFromPlayerPrefs ("DRIVER_GameVersion");
+		return LoadFromPlayerPrefs (FirstPlayerPrefKeys.GameVersion);
 	}
 
 
@@ -172,7 +172,7 @@ public class GameVersion : IEquatable<GameVersion>
 
 	public void SaveToPlayerPrefs ()
 	{
-		SaveToPlayerPrefs ("DRIVER_GameVersion");
+		SaveToPlayerPrefs (FirstPlayerPrefKeys.GameVersion);
 	}
 
 

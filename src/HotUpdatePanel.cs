@@ -119,7 +119,7 @@ public class HotUpdatePanel : MonoBehaviour
         this.ShowTips(FirstpassLanguage.CheckingVersion);
 
         GameVersion originalVersion = null;
-        GameVersion savedOrignialVersion = GameVersion.LoadFromPlayerPrefs("DRIVER_OriginalGameVersion");
+        GameVersion savedOrignialVersion = GameVersion.LoadFromPlayerPrefs(FirstPlayerPrefKeys.OriginalGameVersion);
         GameVersion currentVersion = GameVersion.LoadFromPlayerPrefs();
 
         byte[] buf = StreamingAssetsReader.LoadAllBytes(HotUpdateURLs.versionFileName);
@@ -139,7 +139,7 @@ public class HotUpdatePanel : MonoBehaviour
             buf = StreamingAssetsReader.LoadAllBytes(HotUpdateURLs.signFileName);
             {
                 GameSign sign = GameSign.Parse(buf);
-                PlayerPrefs.SetInt("DRIVER_GamePackageFlag", sign.packageFlag);
+                PlayerPrefs.SetInt(FirstPlayerPrefKeys.GamePackageFlag, sign.packageFlag);
                 Debug.Log("包标志：" + sign.packageFlag);
 
                 bool isFirstPackage = sign.packageFlag == (int)GameSign.PackageFlag.FIRST_PACKAGE_FLAG;
@@ -165,7 +165,7 @@ public class HotUpdatePanel : MonoBehaviour
 
                 // Save order matters: the original version is stored only after resources are in
                 // place, so an interrupted install is repeated on the next launch.
-                originalVersion.SaveToPlayerPrefs("DRIVER_OriginalGameVersion");
+                originalVersion.SaveToPlayerPrefs(FirstPlayerPrefKeys.OriginalGameVersion);
                 savedOrignialVersion = originalVersion;
                 currentVersion = savedOrignialVersion;
                 currentVersion.SaveToPlayerPrefs();
@@ -177,7 +177,7 @@ public class HotUpdatePanel : MonoBehaviour
                 }
                 else
                 {
-                    PlayerPrefs.SetInt("DRIVER_IsPackageComplete", 1);
+                    PlayerPrefs.SetInt(FirstPlayerPrefKeys.IsPackageComplete, 1);
                 }
 
             }
@@ -308,7 +308,7 @@ public class HotUpdatePanel : MonoBehaviour
                     // ShouldUpdateForFirstPackage returns false from then on.
                     File.Copy(HotUpdateURLs.targetFirstPackageManifestFilePath,
                         HotUpdateURLs.targetManifestFilePath, true);
-                    PlayerPrefs.SetInt("DRIVER_IsPackageComplete", 1);
+                    PlayerPrefs.SetInt(FirstPlayerPrefKeys.IsPackageComplete, 1);
                     HttpFootStep.Instance.AddBeforeGameStep(kBeforeGameRecord.kEndHotUpdateDownload, null);
                 }
             }
@@ -327,7 +327,7 @@ public class HotUpdatePanel : MonoBehaviour
         {
             tryTimes++;
 
-            using (TimeoutWWW www = new TimeoutWWW(HotUpdateURLs.cdnVersionFilePath, 10f)) 
+            using (TimeoutWWW www = new TimeoutWWW(HotUpdateURLs.cdnVersionFilePath, TimeoutWWW.defaultTimeout)) 
             {
                 this.mCurrentWWW = www.request;
                 foreach(var wwwProgress in www.CheckLoad())
@@ -488,28 +488,28 @@ public class HotUpdatePanel : MonoBehaviour
 
     private bool IsFirstPackage()
     {
-        return PlayerPrefs.GetInt("DRIVER_GamePackageFlag") == (int)GameSign.PackageFlag.FIRST_PACKAGE_FLAG;
+        return PlayerPrefs.GetInt(FirstPlayerPrefKeys.GamePackageFlag) == (int)GameSign.PackageFlag.FIRST_PACKAGE_FLAG;
     }
 
     private bool IsActiveUpdate()
     {
-        return PlayerPrefs.GetInt("DRIVER_IsActiveUpdate", 0) == 1;
+        return PlayerPrefs.GetInt(FirstPlayerPrefKeys.IsActiveUpdate, 0) == 1;
 
     }
 
     private bool IsForceUpdate()
     {
-        return PlayerPrefs.GetInt("DRIVER_IsForceUpdate", 0) == 1;
+        return PlayerPrefs.GetInt(FirstPlayerPrefKeys.IsForceUpdate, 0) == 1;
     }
 
     private void SetForceUpdate(bool forceUpdate)
     {
-        PlayerPrefs.SetInt("DRIVER_IsForceUpdate", forceUpdate ? 1 : 0);
+        PlayerPrefs.SetInt(FirstPlayerPrefKeys.IsForceUpdate, forceUpdate ? 1 : 0);
     }
 
     private bool IsPackageComplete()
     {
-        return PlayerPrefs.GetInt("DRIVER_IsPackageComplete", 0) != 0;
+        return PlayerPrefs.GetInt(FirstPlayerPrefKeys.IsPackageComplete, 0) != 0;
     }
 
     private bool ShouldUpdateForFirstPackage()

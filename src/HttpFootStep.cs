@@ -76,7 +76,7 @@ public class HttpFootStep : MonoBehaviour {
         // 3 gives "Iphone1003" plus the key.
         string str = string.Format("{0}{1}{2}{3}"
                                    , GetMachineId()
-                                   , 100
+                                   , beforeGame
                                    , (int)subType
                                    , md5Key);
         String md5 = GetMd5(str);
