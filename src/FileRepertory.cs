@@ -175,7 +175,7 @@ public class FileRepertory
             using (FileStream fileStream = new FileStream(fileFullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, (int)fileEntry.FileSize))
             {
                 bytes = new byte[fileEntry.FileSize];
-                fileStream.Seek((long)fileEntry.PackageOffset, SeekOrigin.Begin);
+                fileStream.Seek(fileEntry.PackageOffset, SeekOrigin.Begin);
                 fileStream.Read(bytes, 0, bytes.Length);
             }
         }

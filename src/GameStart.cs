@@ -177,15 +177,10 @@ public class GameStart : MonoBehaviour
     /// <returns>The scripts.</returns>
     Assembly LoadScripts()
     {
-        Assembly asm = null;
-
         // 加载脚本，启动游戏
-        string assetBundalName = "Assembly-CSharp.bytes";
-        byte[] dll = FileRepertory.LoadFileAllBytes(assetBundalName);
-        asm = Assembly.Load(dll);
-
-
-        return asm;
+        string assetBundleName = "Assembly-CSharp.bytes";
+        byte[] dll = FileRepertory.LoadFileAllBytes(assetBundleName);
+        return Assembly.Load(dll);
     }
 
     IEnumerator LoadAndRun()

@@ -118,12 +118,11 @@ public class HotUpdatePanel : MonoBehaviour
         this.SetViewType(ViewType.MainStepLoading);
         this.ShowTips(FirstpassLanguage.CheckingVersion);
 
-        GameVersion originalVersion = null;
         GameVersion savedOrignialVersion = GameVersion.LoadFromPlayerPrefs(FirstPlayerPrefKeys.OriginalGameVersion);
         GameVersion currentVersion = GameVersion.LoadFromPlayerPrefs();
 
         byte[] buf = StreamingAssetsReader.LoadAllBytes(HotUpdateURLs.versionFileName);
-        originalVersion = GameVersion.Parse(buf);
+        GameVersion originalVersion = GameVersion.Parse(buf);
         Debug.LogFormat("已保存原始版本号：{0}，当前原始版本号：{1}", savedOrignialVersion, originalVersion);
 
         // a missing saved version means the game has just been installed
@@ -142,7 +141,7 @@ public class HotUpdatePanel : MonoBehaviour
                 PlayerPrefs.SetInt(FirstPlayerPrefKeys.GamePackageFlag, sign.packageFlag);
                 Debug.Log("包标志：" + sign.packageFlag);
 
-                bool isFirstPackage = sign.packageFlag == (int)GameSign.PackageFlag.FIRST_PACKAGE_FLAG;
+                bool isFirstPackage = sign.packageFlag == GameSign.PackageFlag.FIRST_PACKAGE_FLAG;
 
                 // if game is a empty package, download the original resource;
                 // or just extract the manifest file from streaming assets.
@@ -488,7 +487,7 @@ public class HotUpdatePanel : MonoBehaviour
 
     private bool IsFirstPackage()
     {
-        return PlayerPrefs.GetInt(FirstPlayerPrefKeys.GamePackageFlag) == (int)GameSign.PackageFlag.FIRST_PACKAGE_FLAG;
+        return PlayerPrefs.GetInt(FirstPlayerPrefKeys.GamePackageFlag) == GameSign.PackageFlag.FIRST_PACKAGE_FLAG;
     }
 
     private bool IsActiveUpdate()
@@ -514,8 +513,7 @@ public class HotUpdatePanel : MonoBehaviour
 
     private bool ShouldUpdateForFirstPackage()
     {
-        bool should = this.IsFirstPackage() && this.IsActiveUpdate() && !this.IsPackageComplete();
-        return should;
+        return this.IsFirstPackage() && this.IsActiveUpdate() && !this.IsPackageComplete();
     }
 
     /// <summary>

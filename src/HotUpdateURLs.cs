@@ -21,8 +21,7 @@ public static class HotUpdateURLs
     {
         get
         {
-            string platform = "Android";
-            return platform;
+            return "Android";
         }
     }
 
@@ -39,8 +38,7 @@ public static class HotUpdateURLs
     /// </summary>
     public static string GetFullResourcePath(string relativePath)
     {
-        string url = string.Format("{0}/_AssetBundles/{1}/{2}", cdnServerURL, platformFolder, relativePath);
-        return url;
+        return string.Format("{0}/_AssetBundles/{1}/{2}", cdnServerURL, platformFolder, relativePath);
     }
 
     /// <summary>

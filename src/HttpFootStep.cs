@@ -87,9 +87,8 @@ public class HttpFootStep : MonoBehaviour {
     {
         // Epoch is moved to local time so subtracting a local time gives epoch seconds; the cast
         // drops fractions.
-        System.DateTime startTime1 = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1, 0, 0, 0, 0));
-        long t = (long)(time - startTime1).TotalSeconds;
-        return t;
+        System.DateTime startTime = TimeZone.CurrentTimeZone.ToLocalTime(new System.DateTime(1970, 1, 1, 0, 0, 0, 0));
+        return (long)(time - startTime).TotalSeconds;
     }
 
     public string GetMachineId()

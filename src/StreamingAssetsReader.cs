@@ -101,8 +101,7 @@ public static class StreamingAssetsReader
         using (var playerClass = new AndroidJavaClass("com.unity3d.player.UnityPlayer"))
         using (var playerActivityContext = playerClass.GetStatic<AndroidJavaObject>("currentActivity"))
         {
-            T result = playerActivityContext.Call<T>(methodName, args);
-            return result;
+            return playerActivityContext.Call<T>(methodName, args);
         }
     }
 

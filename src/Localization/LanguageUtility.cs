@@ -323,8 +323,7 @@ namespace Localization {
 		/// <returns>The language file.</returns>
 		/// <param name="textAsset">Text asset.</param>
 		public static byte[] ReadLanguageFileBytes(TextAsset textAsset) {
-			var bytes = textAsset.bytes;
-			return bytes;
+			return textAsset.bytes;
 		}
 
 		/// <summary>
