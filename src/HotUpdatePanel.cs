@@ -118,18 +118,18 @@ public class HotUpdatePanel : MonoBehaviour
         this.SetViewType(ViewType.MainStepLoading);
         this.ShowTips(FirstpassLanguage.CheckingVersion);
 
-        GameVersion savedOrignialVersion = GameVersion.LoadFromPlayerPrefs(FirstPlayerPrefKeys.OriginalGameVersion);
+        GameVersion savedOriginalVersion = GameVersion.LoadFromPlayerPrefs(FirstPlayerPrefKeys.OriginalGameVersion);
         GameVersion currentVersion = GameVersion.LoadFromPlayerPrefs();
 
         byte[] buf = StreamingAssetsReader.LoadAllBytes(HotUpdateURLs.versionFileName);
         GameVersion originalVersion = GameVersion.Parse(buf);
-        Debug.LogFormat("已保存原始版本号：{0}，当前原始版本号：{1}", savedOrignialVersion, originalVersion);
+        Debug.LogFormat("已保存原始版本号：{0}，当前原始版本号：{1}", savedOriginalVersion, originalVersion);
 
         // a missing saved version means the game has just been installed
-        if (savedOrignialVersion == null || originalVersion != savedOrignialVersion || (this.mImportantFileMissing = this.ImportantFileMissing()))
+        if (savedOriginalVersion == null || originalVersion != savedOriginalVersion || (this.mImportantFileMissing = this.ImportantFileMissing()))
         {
             // do package partition update
-            if (savedOrignialVersion != null)
+            if (savedOriginalVersion != null)
             {
                 File.Delete(HotUpdateURLs.targetManifestFilePath);
                 this.ResetGamePrefsForNewPackage();
@@ -165,8 +165,8 @@ public class HotUpdatePanel : MonoBehaviour
                 // Save order matters: the original version is stored only after resources are in
                 // place, so an interrupted install is repeated on the next launch.
                 originalVersion.SaveToPlayerPrefs(FirstPlayerPrefKeys.OriginalGameVersion);
-                savedOrignialVersion = originalVersion;
-                currentVersion = savedOrignialVersion;
+                savedOriginalVersion = originalVersion;
+                currentVersion = savedOriginalVersion;
                 currentVersion.SaveToPlayerPrefs();
 
                 // extract the first manifest file if game is a first package
@@ -186,7 +186,7 @@ public class HotUpdatePanel : MonoBehaviour
         // back to the install version so the comparison below has a value.
         if (currentVersion == null)
         {
-            currentVersion = savedOrignialVersion;
+            currentVersion = savedOriginalVersion;
             currentVersion.SaveToPlayerPrefs();
         }
 
@@ -614,10 +614,10 @@ public class HotUpdatePanel : MonoBehaviour
 
     private void PreLoadPackageEntry(Updater updater, UpdatePackageEntry entry)
     {
-        // The test is true when the source is the bundled manifest, meaning files are extracted
-        // from the package instead of downloaded; the local name does not match its meaning.
-        bool isLoadingFromCDN = updater.sourceManifestURL == HotUpdateURLs.originalManifestFilePath;
-        string pointText = string.Format(isLoadingFromCDN ? FirstpassLanguage.Extracting_A1 : FirstpassLanguage.Loading_A1, entry.Key);
+        // True when the source is the bundled manifest: files are then extracted from the package
+        // instead of downloaded.
+        bool isLoadingFromPackage = updater.sourceManifestURL == HotUpdateURLs.originalManifestFilePath;
+        string pointText = string.Format(isLoadingFromPackage ? FirstpassLanguage.Extracting_A1 : FirstpassLanguage.Loading_A1, entry.Key);
 
         this.ShowSubTips(pointText);
     }

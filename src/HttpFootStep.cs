@@ -14,7 +14,7 @@ public class HttpFootStep : MonoBehaviour {
             return FirstpassServers.GetFirstpassFootStepServer() + "/platform/api/getClient/?phone={4}&log_type={0}&step={1}&str={2}&time={5}&key={3}";
         }
     }
-    bool isDepressed = false;
+    bool isDecompressed = false;
     public static HttpFootStep inst;
     public static HttpFootStep Instance {
         get {
@@ -58,13 +58,13 @@ public class HttpFootStep : MonoBehaviour {
     public void AddBeforeGameStep(kBeforeGameRecord subType, string external = null) {
         if (subType == kBeforeGameRecord.kGameDecompress)
         {
-            isDepressed = true;
+            isDecompressed = true;
         }
         // A decompress step arms the flag; the next not-decompress step is swallowed once and
         // disarms it.
-        if (subType == kBeforeGameRecord.kGameNotDecompress && isDepressed)
+        if (subType == kBeforeGameRecord.kGameNotDecompress && isDecompressed)
         {
-            isDepressed = false;
+            isDecompressed = false;
             return;
         }
         

@@ -521,10 +521,10 @@ public class UpdateManifest
         List<UpdateFileEntry> list = new List<UpdateFileEntry>();
         foreach (UpdateFileEntry item in newManifest.mFiles.Values)
         {
-            var tem = oldManifest.GetFileEntry(item.Key);
+            var oldEntry = oldManifest.GetFileEntry(item.Key);
             // && binds tighter than ||, so missing keys are always returned. Changed hashes are
             // returned only when includeHashDifferentFiles is true.
-            if (tem == null || includeHashDifferentFiles && tem.Hash != item.Hash)
+            if (oldEntry == null || includeHashDifferentFiles && oldEntry.Hash != item.Hash)
             {
                 list.Add(item);
             }
@@ -542,8 +542,8 @@ public class UpdateManifest
         List<UpdatePackageEntry> list = new List<UpdatePackageEntry>();
         foreach (UpdatePackageEntry item in newManifest.mPackages.Values)
         {
-            var tem = oldManifest.GetPackageEntry(item.Key);
-            if (tem == null || tem.Hash != item.Hash)
+            var oldEntry = oldManifest.GetPackageEntry(item.Key);
+            if (oldEntry == null || oldEntry.Hash != item.Hash)
             {
                 list.Add(item);
             }
@@ -559,8 +559,8 @@ public class UpdateManifest
     {
         foreach (UpdateFileEntry item in newManifest.mFiles.Values)
         {
-            var tem = oldManifest.GetFileEntry(item.Key);
-            if (tem == null || tem.Hash != item.Hash)
+            var oldEntry = oldManifest.GetFileEntry(item.Key);
+            if (oldEntry == null || oldEntry.Hash != item.Hash)
             {
                 return true;
             }
