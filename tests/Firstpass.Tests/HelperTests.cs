@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Firstpass.Tests
 {
-    /// <summary>Job 17: the manifest of a built AssetBundles folder.</summary>
+    /// <summary>The manifest of a built AssetBundles folder.</summary>
     public class ManifestBuildingTests : LaunchTest
     {
         [Fact]
@@ -39,7 +39,7 @@ namespace Firstpass.Tests
         }
     }
 
-    /// <summary>Job 19: the helpers the game calls.</summary>
+    /// <summary>The helpers the game calls.</summary>
     public class HelperTests : LaunchTest
     {
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Firstpass.Tests
 {
-    /// <summary>Job 12: the language manager over the language files under Resources.</summary>
+    /// <summary>The language manager over the language files under Resources.</summary>
     public class LocalizationTests : LaunchTest
     {
         static string LanguageFile(string language, string file)

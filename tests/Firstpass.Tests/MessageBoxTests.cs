@@ -6,7 +6,7 @@ using Result = FirstpassMessageBox.DialogResult;
 
 namespace Firstpass.Tests
 {
-    /// <summary>Job 14: message boxes under MainCanvas.</summary>
+    /// <summary>Message boxes under MainCanvas.</summary>
     public class MessageBoxTests : LaunchTest
     {
         readonly List<Result> results = new List<Result>();
