@@ -17,7 +17,7 @@ namespace Firstpass.Tests
             byte[] updated = Bytes(1536, 2);
             byte[] english = Bytes(512, 3);
             WriteGamePackage(("data/a", old));
-            // data/a as FileRepertory unpacked it from the package in an earlier session.
+            // data/a as FileRepertory unpacked it from the package on an earlier launch.
             string oldFile = Installed("data/a", old);
             Directory.CreateDirectory(Path.GetDirectoryName(oldFile));
             File.WriteAllBytes(oldFile, old);
