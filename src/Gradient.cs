@@ -110,7 +110,7 @@ public class Gradient : BaseMeshEffect
             vh.PopulateUIVertex(ref vertex, i);
             // In each quad the first two vertices form the top edge and the last two the bottom,
             // so every glyph gets its own top-to-bottom gradient.
-            vertex.color = ((i % 4)) < 2 ? m_TopColor : m_BottomColor;
+            vertex.color = (i % 4) < 2 ? m_TopColor : m_BottomColor;
             vh.SetUIVertex(vertex, i);
         }
     }
